@@ -60,6 +60,7 @@ namespace MessagingService
 		[DllImport("MSGUtil.dll")]
 		public static extern bool saveSentSMS(string messageBody, string dest, string destName);
 
+		[StructLayout(LayoutKind.Sequential)]
 		public class SMSMessage
 		{
 			public IntPtr sender;
@@ -321,7 +322,7 @@ namespace MessagingService
 
 				SendData("<br/>" + HtmlPage.HtmlEncode(mpSubject).Replace("\r\n", "<br/>"));
 				SendData("</div>");
-				current = new IntPtr(current.ToInt32() + 4);
+				current = new IntPtr(current.ToInt64() + IntPtr.Size);
 			}
 
 			freeSMSMessageTab(ref pMessageList, cnt);

@@ -1,0 +1,7 @@
+namespace httpserv
+{
+	class User
+	{
+		public bool IsAdmin;
+	}
+}
