@@ -67,10 +67,13 @@ namespace MessagingService
 			Assert.True(page2.IndexOf("body02") < page2.IndexOf("body01"));
 			Assert.DoesNotContain("body03", page2);
 
-			File.WriteAllText("sentitems.txt", line("0611", "0611", TimeSpan.FromDays(1), 1, "sent body"));
+			File.WriteAllText("sentitems.txt", line("0611", "0611", TimeSpan.FromDays(1), 1, "sent body")
+				+ line("AT&T", "AT&T", TimeSpan.FromDays(2), 1, "a") + line("AT&T", "Support", TimeSpan.FromDays(3), 1, "b"));
 			string sent = get("/messaging/?folder=sentitems");
-			Assert.Contains("Sent items (1 messages)", sent);
+			Assert.Contains("Sent items (3 messages)", sent);
 			Assert.Contains("Sent to :</span> 0611 - <a href=\"?page=newmessage&recipient=0611\">", sent);
+			Assert.Contains("Sent to :</span> AT&amp;T<br/>", sent);
+			Assert.Contains("Sent to :</span> Support (AT&amp;T) - <a href=\"?page=newmessage&recipient=AT%26T&recipientName=Support\">", sent);
 			File.WriteAllText("inbox.txt", "");
 			Assert.Contains("There is no message in the inbox.", get("/messaging/"));
 		}
@@ -91,13 +94,13 @@ namespace MessagingService
 		[Fact]
 		public void OffersContactsWithAMobileNumber()
 		{
-			File.WriteAllText("contacts.txt", "Ann\t+3311\nBob\t0612\nCarl\t\n");
-			string form = get("/messaging/?page=newmessage&recipient=%2B3399&recipientName=Dan");
-			Assert.Contains(">Ann (+3311)</a>", form);
+			File.WriteAllText("contacts.txt", "Ann \"Jr\"\t+3311\nBob\t0612\nCarl\t\n");
+			string form = get("/messaging/?page=newmessage&recipient=%2B3399&recipientName=Tom+%26+Ann");
+			Assert.Contains(".value='Ann \\u0022Jr\\u0022';\">Ann &quot;Jr&quot; (+3311)</a>", form);
 			Assert.Contains(">Bob (0612)</a>", form);
 			Assert.DoesNotContain("Carl", form);
 			Assert.Contains("name=\"recipient\" value=\"+3399\"", form);
-			Assert.Contains("name=\"recipientName\" value=\"Dan\"", form);
+			Assert.Contains("name=\"recipientName\" value=\"Tom &amp; Ann\"", form);
 		}
 
 		static string post(string form)
@@ -110,17 +113,17 @@ namespace MessagingService
 		{
 			File.WriteAllText("contacts.txt", "Ann\t+3311\n");
 			File.Delete("sentitems.txt");
-			string sent = post("recipient=%2B3311&recipientName=Ann&smsbody=Hello+there&RequestDeliveryReport=chk");
-			Assert.Contains("Message sent :</span><br/> Hello there<br/><br/>To : +3311<br/>A delivery report was requested.", sent);
+			string sent = post("recipient=%2B3311&recipientName=Ann&smsbody=Tom+%26+Ann&RequestDeliveryReport=chk");
+			Assert.Contains("Message sent :</span><br/> Tom &amp; Ann<br/><br/>To : +3311<br/>A delivery report was requested.", sent);
 			post("recipient=%2B3311&recipientName=Zed&smsbody=Hi");
 			string[] saved = File.ReadAllLines("sentitems.txt");
 			Assert.Equal(2, saved.Length);
 			Assert.StartsWith("+3311\tAnn\t", saved[0]);
-			Assert.EndsWith("\t1\tHello there", saved[0]);
+			Assert.EndsWith("\t1\tTom & Ann", saved[0]);
 			Assert.StartsWith("+3311\t+3311\t", saved[1]);
 
-			string refused = post("recipient=12ab&smsbody=Hi");
-			Assert.Contains("Message not sent :</span><br/>Invalid phone number: 12ab", refused);
+			string refused = post("recipient=12%26ab&smsbody=Hi");
+			Assert.Contains("Message not sent :</span><br/>Invalid phone number: 12&amp;ab", refused);
 			Assert.Equal(2, File.ReadAllLines("sentitems.txt").Length);
 		}
 	}

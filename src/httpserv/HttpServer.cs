@@ -53,7 +53,7 @@ namespace httpserv
 		static void sendFile(HttpRequest req)
 		{
 			string path = req.sRequestedPath.Split('?')[0];
-			string file = Path.Combine(AppContext.BaseDirectory, "www", path.TrimStart('/'));
+			string file = Path.Join(AppContext.BaseDirectory, "www", path.TrimStart('/'));
 			if (path.Contains("..") || !File.Exists(file))
 			{
 				new ErrorResponse(req, Response.ResponseType.HttpCode404).Send();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text.Encodings.Web;
 
 using httpserv;
 using httpserv.Responses;
@@ -189,14 +190,14 @@ namespace MessagingService
 ");					
 					
 					SendData("<div class=\"success\">");
-					SendData("<span style=\"font-weight:bold;\">"+Languages.getText("messagesent")+" :</span><br/> " + sMsg + "");
+					SendData("<span style=\"font-weight:bold;\">"+Languages.getText("messagesent")+" :</span><br/> " + HtmlPage.HtmlEncode(sMsg) + "");
 					SendData("<br/><br/>" + Languages.getText("msgto") + " : " + recipient + "");
 					if(smsOutbox.RequestDeliveryReport) SendData("<br/>"+Languages.getText("deliveryreportrequested")+"");
 					SendData("</div>");
 				}
 				catch (Exception e)
 				{
-					SendData("<div class=\"error\"><span style=\"font-weight:bold;color:red;\">" + Languages.getText("messagenotsent") + " :</span><br/>" + e.Message + "</div>");
+					SendData("<div class=\"error\"><span style=\"font-weight:bold;color:red;\">" + Languages.getText("messagenotsent") + " :</span><br/>" + HtmlPage.HtmlEncode(e.Message) + "</div>");
 
 					SendData(@"
 <script>document.getElementById('sendingMsg').style.visibility='collapse';</script>
@@ -276,7 +277,7 @@ namespace MessagingService
 				{
 					// invalid phone number if not starting correctly
 					if (!isValidNumber(mpPhone)) mpPhone = "";
-					sender = mpNom;
+					sender = HtmlPage.HtmlEncode(mpNom);
 					mpNom = "";
 				}
 				else
@@ -286,7 +287,7 @@ namespace MessagingService
 					int ec = mpPhone.LastIndexOf('>');
 					if (sc != -1 && ec > sc)
 						mpPhone = mpPhone.Substring(sc + 1, ec - sc - 1);
-					sender = HtmlPage.HtmlEncode(mpNom) + " (" + mpPhone + ")";
+					sender = HtmlPage.HtmlEncode(mpNom) + " (" + HtmlPage.HtmlEncode(mpPhone) + ")";
 				}
 				
 				string nameToUseForReply = "";
@@ -388,7 +389,7 @@ namespace MessagingService
 				Contact con = cf.Items[cc];
 				if (con.MobileTelephoneNumber != "")
 				{
-					SendData("<a href=\"javascript:void(0);\" onclick=\"document.getElementById('recipient').value='"+con.MobileTelephoneNumber+"';document.getElementById('recipientName').value='"+con.FileAs.Replace("'","\\'")+"';\">" + HtmlPage.HtmlEncode(con.FileAs) + " (" + con.MobileTelephoneNumber + ")</a><br/>");
+					SendData("<a href=\"javascript:void(0);\" onclick=\"document.getElementById('recipient').value='"+JavaScriptEncoder.Default.Encode(con.MobileTelephoneNumber)+"';document.getElementById('recipientName').value='"+JavaScriptEncoder.Default.Encode(con.FileAs)+"';\">" + HtmlPage.HtmlEncode(con.FileAs) + " (" + HtmlPage.HtmlEncode(con.MobileTelephoneNumber) + ")</a><br/>");
 				}
 			}
 			if (cc == 0) SendData("<p>"+Languages.getText("nocontact")+"</p>");
@@ -399,8 +400,8 @@ namespace MessagingService
 			SendData("<br/><form method=\"post\" action=\"\">");
 
 			SendData("<br/><h3>"+Languages.getText("msgto")+" :</h3>");
-			SendData("<input type=\"text\" class=\"textinput\" id=\"recipient\" name=\"recipient\" value=\"" + request.AllParams["recipient"] + "\"/>");
-			SendData("<input type=\"hidden\" id=\"recipientName\" name=\"recipientName\" value=\"" + request.AllParams["recipientName"] + "\"/>");
+			SendData("<input type=\"text\" class=\"textinput\" id=\"recipient\" name=\"recipient\" value=\"" + HtmlPage.HtmlEncode(request.AllParams["recipient"]) + "\"/>");
+			SendData("<input type=\"hidden\" id=\"recipientName\" name=\"recipientName\" value=\"" + HtmlPage.HtmlEncode(request.AllParams["recipientName"]) + "\"/>");
 			SendData("<br/>");
 
 			SendData("<h3>" + Languages.getText("msgcontent") + " :</h3>");
