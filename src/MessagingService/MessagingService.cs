@@ -260,8 +260,8 @@ namespace MessagingService
 			for (int i = 0; i < cnt; i++)
 			{
 				// unmarshal
-				IntPtr pppSMSMessage = Marshal.ReadIntPtr(current);
-				SMSMessage msg = (SMSMessage)Marshal.PtrToStructure(pppSMSMessage,typeof(SMSMessage));
+				IntPtr pSMSMessage = Marshal.ReadIntPtr(current);
+				SMSMessage msg = (SMSMessage)Marshal.PtrToStructure(pSMSMessage,typeof(SMSMessage));
 
 				// write html
 				string mpPhone = Marshal.PtrToStringUni(msg.sender);
@@ -334,14 +334,14 @@ namespace MessagingService
 			if (cnt > 0)
 			{
 				// navigation bar
-				string folder2 = "";
-				if (folder == MessagingFolders.SENTITEMS) folder2 = "folder=sentitems&";
+				string folderQuery = "";
+				if (folder == MessagingFolders.SENTITEMS) folderQuery = "folder=sentitems&";
 
 				SendData("<div style=\"width:100%;text-align:center;\">");
 				int maxpages = (int)Math.Ceiling(total / 10.0f);
 				if (page > 1)
 				{
-					SendData("<a href=\"?" + folder2 + "page=" + (page - 1) + "\">" + Languages.getText("previous") + "</a> - ");
+					SendData("<a href=\"?" + folderQuery + "page=" + (page - 1) + "\">" + Languages.getText("previous") + "</a> - ");
 				}
 				else
 				{
@@ -355,11 +355,11 @@ namespace MessagingService
 						SendData("<span style=\"background-color:#FFDDAA;\">"+(i + 1)+"</span> - ");
 						continue;
 					}
-					SendData("<a href=\"?" + folder2 + "page=" + (i + 1) + "\">" + (i + 1) + "</a> - ");
+					SendData("<a href=\"?" + folderQuery + "page=" + (i + 1) + "\">" + (i + 1) + "</a> - ");
 				}
 				if (maxpages > page)
 				{
-					SendData("<a href=\"?" + folder2 + "page=" + (page + 1) + "\">" + Languages.getText("next") + "</a>");
+					SendData("<a href=\"?" + folderQuery + "page=" + (page + 1) + "\">" + Languages.getText("next") + "</a>");
 				}
 				else
 				{
