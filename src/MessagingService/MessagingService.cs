@@ -72,8 +72,7 @@ namespace MessagingService
 				DateTime d = new DateTime(wYear,wMonth,wDay,wHour,wMinute,wSecond);
 				// Convert from UTC to local
 				TimeSpan tsTimeZoneSpan = DateTime.UtcNow - DateTime.Now;
-				DateTime dd = d - tsTimeZoneSpan;
-				return dd;
+				return d - tsTimeZoneSpan;
 			} }
 			short wYear, wMonth, wDayOfWeek, wDay;
 			short wHour, wMinute, wSecond, wMilliseconds;
@@ -97,7 +96,7 @@ namespace MessagingService
 				if (
 						num[i] != '+' && 
 						num[i]!=' ' && 
-						(num[i] < (char)0x30 || num[i] > (char)0x39) // '0' to '9'
+						(num[i] < '0' || num[i] > '9')
 					) return false;
 			}
 			return true;
